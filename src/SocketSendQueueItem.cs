@@ -1,0 +1,19 @@
+namespace RainbowTcpTunnelSrv {
+  internal class SocketSendQueueItem {
+    /// <summary>
+    /// Completed and NACK are kept apart from the data so an empty payload can still carry a final
+    /// or negative reply.
+    /// </summary>
+    public SocketSendQueueItem(RequestItem requestItemItem, byte[] data, bool completed, bool nack) {
+      RequestItemItem = requestItemItem;
+      Data = data;
+      Completed = completed;
+      NACK = nack;
+    }
+
+    public RequestItem RequestItemItem { get; }
+    public byte[] Data { get; }
+    public bool Completed { get; }
+    public bool NACK { get; }
+  }
+}
