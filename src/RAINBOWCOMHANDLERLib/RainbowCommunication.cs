@@ -9,15 +9,12 @@ namespace RAINBOWCOMHANDLERLib
     /// Delegate types for the events raised by the COM transport, all bound to the same event
     /// interface id.
     /// </summary>
-    [TypeLibType(4160)]
     [Guid("42598EAC-87FB-4AAB-99BA-EBCF515AF74B")]
     public delegate void _IRainbowComTransportEvent_StatusEventHandler([In] int Status);
 
     [Guid("42598EAC-87FB-4AAB-99BA-EBCF515AF74B")]
-    [TypeLibType(4160)]
     public delegate void _IRainbowComTransportEvent_ReceiveReponseEventHandler([In] int Subsystem, [In] int Request, [In][MarshalAs(UnmanagedType.Struct)] ref object Data);
 
-    [TypeLibType(4160)]
     [Guid("42598EAC-87FB-4AAB-99BA-EBCF515AF74B")]
     public delegate void _IRainbowComTransportEvent_ReceiveRawEventHandler([In][MarshalAs(UnmanagedType.Struct)] ref object Info, [In][MarshalAs(UnmanagedType.Struct)] ref object Data);
 
