@@ -41,6 +41,9 @@ namespace RainbowTcpTunnelSrv
 
         private int _connectionTries;
 
+        // How long StartListening waits for the controller's reply; Start sets it.
+        private int _timeoutSeconds = 10;
+
         public String IpAddress { get; set; }
         public int Port { get; set; }
         public int TargetType { get; set; }
@@ -175,7 +178,7 @@ namespace RainbowTcpTunnelSrv
                                 {
                                     var cancellationToken = (CancellationToken)state;
                                     // Polls every 10 ms for a completed reply with this id, until
-                                    // cancelled after the 10 s wait.
+                                    // cancelled after the reply timeout (10 s unless Start sets it).
                                     while (!cancellationToken.IsCancellationRequested)
                                     {
                                         // SingleOrDefault throws if two entries share the id.
@@ -187,7 +190,7 @@ namespace RainbowTcpTunnelSrv
                                     }
                                 }, cts.Token);
 
-                                if (!t.Wait(10000, cts.Token))
+                                if (!t.Wait(_timeoutSeconds * 1000, cts.Token))
                                 {
                                     _logger.Warn("The timeout interval elapsed.");
                                     cts.Cancel();

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using RainbowTcpTunnelSrv;
+using Xunit;
+
+namespace RainbowTcpTunnelSrv.Tests
+{
+    public class TcpSocketServerTests
+    {
+        // One method, in order, since the servers share the static link status.
+        [Fact]
+        public void TunnelsThroughStartAndRefusesRequestsAfterTheLinkWasLost()
+        {
+            var controller = new TcpListener(IPAddress.Loopback, 0);
+            controller.Start();
+            int controllerPort = ((IPEndPoint)controller.LocalEndpoint).Port;
+            byte[] reply = Enumerable.Range(0, 3000).Select(i => (byte)('a' + i % 26)).ToArray();
+            Task served = Task.Run(() =>
+            {
+                using (var client = controller.AcceptTcpClient())
+                using (var stream = client.GetStream())
+                {
+                    stream.CopyTo(Stream.Null);
+                    stream.Write(reply, 0, reply.Length);
+                }
+            });
+
+            var statuses = new BlockingCollection<TcpSocketChangeStatus>();
+            var first = new TcpSocketServer { IpAddress = "127.0.0.1" };
+            first.TcpSocketChangeStatus += (sender, e) => statuses.Add(e.TcpSocketStatus);
+            int firstPort = FreePort();
+            first.Start(firstPort, 0, "TCP", "127.0.0.1", 10);
+            try
+            {
+                byte[] tunnelled = Request(firstPort, "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\nX-Climatix-RequestId: 7;\r\n\r\n");
+                Assert.Equal(reply, tunnelled);
+                Assert.True(served.Wait(5000));
+                WaitFor(statuses, TcpSocketChangeStatus.Running);
+
+                string formatError = null;
+                try { ushort.Parse("abc"); } catch (FormatException ex) { formatError = ex.Message; }
+                Assert.Equal(formatError, Encoding.ASCII.GetString(Request(firstPort, "GET / HTTP/1.1\r\nX-Climatix-Port: abc;\r\n\r\n")));
+            }
+            finally
+            {
+                first.Stop();
+                controller.Stop();
+            }
+            // Stop and the end of StartListening each disconnect the link.
+            WaitFor(statuses, TcpSocketChangeStatus.Unknown);
+            WaitFor(statuses, TcpSocketChangeStatus.Unknown);
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", firstPort).Close());
+
+            var second = new TcpSocketServer { IpAddress = "127.0.0.1" };
+            second.TcpSocketChangeStatus += (sender, e) => statuses.Add(e.TcpSocketStatus);
+            int secondPort = FreePort();
+            second.Start(secondPort, 0, "TCP", "127.0.0.1", 10);
+            try
+            {
+                Assert.Equal("Connection with controller has been lost. Please try again later.",
+                    Encoding.ASCII.GetString(Request(secondPort, "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n")));
+                WaitFor(statuses, TcpSocketChangeStatus.Stopped);
+            }
+            finally
+            {
+                second.Stop();
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static void WaitFor(BlockingCollection<TcpSocketChangeStatus> statuses, TcpSocketChangeStatus expected)
+        {
+            Assert.True(statuses.TryTake(out var status, 5000), "no status event");
+            Assert.Equal(expected, status);
+        }
+
+        // Start returns before the server listens, so the client retries for a while.
+        private static byte[] Request(int port, string text)
+        {
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    using (var client = new TcpClient("127.0.0.1", port))
+                    using (var stream = client.GetStream())
+                    using (var received = new MemoryStream())
+                    {
+                        byte[] request = Encoding.ASCII.GetBytes(text);
+                        stream.Write(request, 0, request.Length);
+                        stream.CopyTo(received);
+                        return received.ToArray();
+                    }
+                }
+                catch (SocketException) when (tries < 100)
+                {
+                    System.Threading.Thread.Sleep(50);
+                }
+            }
+        }
+    }
+}
