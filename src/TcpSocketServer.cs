@@ -117,14 +117,14 @@ namespace RainbowTcpTunnelSrv
                             Array.Resize(ref chunkData, bytesRec);
                         }
 
-                        // Reading stops when the peer closes, when the headers end with a blank
-                        // line, or once the buffer passes MaxRequestLength, which is rejected
-                        // below.
+                        // Reading stops when the peer closes, when the headers and the
+                        // Content-Length body after their blank line are in, or once the buffer
+                        // passes MaxRequestLength, which is rejected below.
                         Array.Resize(ref bufferData, bufferData.Length + chunkData.Length);
                         System.Buffer.BlockCopy(chunkData, 0, bufferData, bufferData.Length - chunkData.Length, chunkData.Length);
                         data += Encoding.ASCII.GetString(chunkData, 0, bytesRec);
                     }
-                    while (bytesRec != 0 && bufferData.Length <= MaxRequestLength && data.IndexOf("\r\n\r\n", StringComparison.OrdinalIgnoreCase) <= -1);
+                    while (bytesRec != 0 && bufferData.Length <= MaxRequestLength && bufferData.Length < RequestLength(data));
 
                     _logger.InfoFormat("Text received : {0}", data);
 
@@ -165,9 +165,15 @@ namespace RainbowTcpTunnelSrv
                             // unless the last reported status was Running.
                             if (_currentStatus == RainbowTcpTunnelSrv.TcpSocketChangeStatus.Running)
                             {
-                                // Any error text Send returns is discarded; the reply comes only
-                                // through ReceiveRaw.
-                                Send(bufferData, port, requestId);
+                                // Replies left from earlier requests are dropped, so a late one is
+                                // not taken for this one. Error text Send returns goes back to the
+                                // client; the reply comes only through ReceiveRaw.
+                                lock (_responses) _responses.Clear();
+                                response = Send(bufferData, port, requestId);
+                                if (response.Length > 0)
+                                {
+                                    throw new Exception(Encoding.ASCII.GetString(response));
+                                }
 
                                 //Response from controller is asynchronous
 
@@ -182,7 +188,8 @@ namespace RainbowTcpTunnelSrv
                                     while (!cancellationToken.IsCancellationRequested)
                                     {
                                         // SingleOrDefault throws if two entries share the id.
-                                        var responseFragment = _responses.SingleOrDefault(r => r.RequestId == requestId);
+                                        TcpSocketResponse responseFragment;
+                                        lock (_responses) responseFragment = _responses.SingleOrDefault(r => r.RequestId == requestId);
                                         if(responseFragment !=null && responseFragment.Completed){
                                             break;
                                         }
@@ -197,11 +204,14 @@ namespace RainbowTcpTunnelSrv
                                 }
 
                                 // Response received from controller
-                                var responseData = _responses.SingleOrDefault(r => r.RequestId == requestId);
-                                if (responseData != null)
+                                lock (_responses)
                                 {
-                                    response = responseData.Data.SelectMany(ba => ba).ToArray();
-                                    _responses.Remove(responseData);
+                                    var responseData = _responses.SingleOrDefault(r => r.RequestId == requestId);
+                                    if (responseData != null)
+                                    {
+                                        response = responseData.Data.SelectMany(ba => ba).ToArray();
+                                        _responses.Remove(responseData);
+                                    }
                                 }
                                 _logger.InfoFormat("Response from controller: {0}", Encoding.ASCII.GetString(response, 0, response.Length));
                                 _logger.Info("Forwarding data to client...");
@@ -222,18 +232,25 @@ namespace RainbowTcpTunnelSrv
                         finally
                         {
                             // Every accepted client with data gets exactly one send and is then
-                            // closed.
-                            _socketHandler.Send(response);
-                            _socketHandler.Shutdown(SocketShutdown.Both);
+                            // closed; a client that has gone away does not end the loop.
+                            try
+                            {
+                                _socketHandler.Send(response);
+                                _socketHandler.Shutdown(SocketShutdown.Both);
+                            }
+                            catch (SocketException ex)
+                            {
+                                _logger.Error(ex.Message);
+                            }
                             _socketHandler.Close();
                             _logger.Info("SocketHandler has been closed.");
                         }
                     }
                     else
                     {
-                        // An empty request leaves the client socket open until the next Accept
-                        // replaces it.
+                        // An empty request is only closed.
                         _logger.Warn("Invalid request");
+                        _socketHandler.Close();
                     }
                 }
             }
@@ -290,7 +307,7 @@ namespace RainbowTcpTunnelSrv
         /// </summary>
         private byte[] Send(byte[] utfBytes, ushort port, ushort requestId)
         {
-            byte[] response = new byte[1024];
+            byte[] response = new byte[0];
             try
             {
                 int chunk = 0;
@@ -341,6 +358,25 @@ namespace RainbowTcpTunnelSrv
                 Array.Copy(exceptionBytes, response, exceptionBytes.Length);
             }
             return response;
+        }
+        /// <summary>
+        /// The headers end with a blank line, and a Content-Length body follows it; until the blank
+        /// line is in, the length is not known.
+        /// </summary>
+        private static int RequestLength(string data)
+        {
+            int headerEnd = data.IndexOf("\r\n\r\n", StringComparison.OrdinalIgnoreCase);
+            if (headerEnd <= -1)
+            {
+                return int.MaxValue;
+            }
+            int contentLength = 0;
+            int lengthIndex = data.IndexOf("\r\nContent-Length:", 0, headerEnd, StringComparison.OrdinalIgnoreCase);
+            if (lengthIndex > -1)
+            {
+                int.TryParse(data.Substring(lengthIndex + "\r\nContent-Length:".Length).Split("\r".ToCharArray()).First().Trim(), out contentLength);
+            }
+            return headerEnd + 4 + Math.Min(contentLength, MaxRequestLength);
         }
         private void TcpSocketServer_ReceiveReponse(int i1, int i2, ref object o1)
         {
@@ -404,16 +440,19 @@ namespace RainbowTcpTunnelSrv
             var requestId = (ushort)(((byte[])dataObj)[13] << 8 | ((byte[])dataObj)[12]);
             // This word is read high byte first, unlike the others. Zero marks the last fragment.
             bool completed = ((ushort)(((byte[])dataObj)[10] << 8 | ((byte[])dataObj)[11])) == 0;
-            var response = _responses.SingleOrDefault(r => r.RequestId == requestId);
-            if (response == null)
+            lock (_responses)
             {
-                response = new TcpSocketResponse() { RequestId = requestId, Completed = completed, Data = new List<byte[]>() };
-                _responses.Add(response);
+                var response = _responses.SingleOrDefault(r => r.RequestId == requestId);
+                if (response == null)
+                {
+                    response = new TcpSocketResponse() { RequestId = requestId, Completed = completed, Data = new List<byte[]>() };
+                    _responses.Add(response);
+                }
+                byte[] data = new byte[((byte[])dataObj).Length - 14];
+                Array.Copy((byte[])dataObj, 14, data, 0, ((byte[])dataObj).Length - 14);
+                response.Data.Add(data);
+                response.Completed = completed;
             }
-            byte[] data = new byte[((byte[])dataObj).Length - 14];
-            Array.Copy((byte[])dataObj, 14, data, 0, ((byte[])dataObj).Length - 14);
-            response.Data.Add(data);
-            response.Completed = completed;
         }
 
         /// <summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using RainbowTcpTunnelSrv;
 using Xunit;
@@ -21,21 +22,13 @@ namespace RainbowTcpTunnelSrv.Tests
             controller.Start();
             int controllerPort = ((IPEndPoint)controller.LocalEndpoint).Port;
             byte[] reply = Enumerable.Range(0, 3000).Select(i => (byte)('a' + i % 26)).ToArray();
-            Task served = Task.Run(() =>
-            {
-                using (var client = controller.AcceptTcpClient())
-                using (var stream = client.GetStream())
-                {
-                    stream.CopyTo(Stream.Null);
-                    stream.Write(reply, 0, reply.Length);
-                }
-            });
+            Task served = Serve(controller, reply, 0);
 
             var statuses = new BlockingCollection<TcpSocketChangeStatus>();
             var first = new TcpSocketServer { IpAddress = "127.0.0.1" };
             first.TcpSocketChangeStatus += (sender, e) => statuses.Add(e.TcpSocketStatus);
             int firstPort = FreePort();
-            first.Start(firstPort, 0, "TCP", "127.0.0.1", 10);
+            first.Start(firstPort, 0, "TCP", "127.0.0.1", 2);
             try
             {
                 byte[] tunnelled = Request(firstPort, "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\nX-Climatix-RequestId: 7;\r\n\r\n");
@@ -46,6 +39,32 @@ namespace RainbowTcpTunnelSrv.Tests
                 string formatError = null;
                 try { ushort.Parse("abc"); } catch (FormatException ex) { formatError = ex.Message; }
                 Assert.Equal(formatError, Encoding.ASCII.GetString(Request(firstPort, "GET / HTTP/1.1\r\nX-Climatix-Port: abc;\r\n\r\n")));
+
+                // A body that comes after the headers in a later packet is forwarded with them.
+                served = Serve(controller, null, 0);
+                Assert.EndsWith("\r\n\r\nbody", Encoding.ASCII.GetString(Request(firstPort,
+                    "POST / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\nContent-Length: 4\r\n\r\n", "body")));
+
+                // A client that resets before its reply is sent does not end the server: the
+                // requests below still get through.
+                served = Serve(controller, reply, 500);
+                using (var client = new TcpClient("127.0.0.1", firstPort))
+                {
+                    byte[] request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n");
+                    client.GetStream().Write(request, 0, request.Length);
+                    Thread.Sleep(200);
+                    client.LingerState = new LingerOption(true, 0);
+                }
+                Assert.True(served.Wait(5000));
+
+                // A reply that comes after the 2 s timeout is not returned to the next request with
+                // the same (default) id.
+                served = Serve(controller, Encoding.ASCII.GetBytes("late"), 3000);
+                Assert.Empty(Request(firstPort, "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n"));
+                Assert.True(served.Wait(5000));
+                Thread.Sleep(300);
+                served = Serve(controller, Encoding.ASCII.GetBytes("fresh"), 0);
+                Assert.Equal("fresh", Encoding.ASCII.GetString(Request(firstPort, "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n")));
             }
             finally
             {
@@ -73,6 +92,24 @@ namespace RainbowTcpTunnelSrv.Tests
             }
         }
 
+        // Plays the controller's web port for one request: reads it, waits delay ms and answers with
+        // reply, or with the request itself when reply is null.
+        private static Task Serve(TcpListener controller, byte[] reply, int delay)
+        {
+            return Task.Run(() =>
+            {
+                using (var client = controller.AcceptTcpClient())
+                using (var stream = client.GetStream())
+                using (var received = new MemoryStream())
+                {
+                    stream.CopyTo(received);
+                    Thread.Sleep(delay);
+                    byte[] answer = reply ?? received.ToArray();
+                    stream.Write(answer, 0, answer.Length);
+                }
+            });
+        }
+
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -88,8 +125,9 @@ namespace RainbowTcpTunnelSrv.Tests
             Assert.Equal(expected, status);
         }
 
-        // Start returns before the server listens, so the client retries for a while.
-        private static byte[] Request(int port, string text)
+        // Start returns before the server listens, so the client retries for a while. Each part after
+        // the first is sent 200 ms after the one before.
+        private static byte[] Request(int port, params string[] parts)
         {
             for (int tries = 0; ; tries++)
             {
@@ -99,8 +137,12 @@ namespace RainbowTcpTunnelSrv.Tests
                     using (var stream = client.GetStream())
                     using (var received = new MemoryStream())
                     {
-                        byte[] request = Encoding.ASCII.GetBytes(text);
-                        stream.Write(request, 0, request.Length);
+                        for (int i = 0; i < parts.Length; i++)
+                        {
+                            Thread.Sleep(i == 0 ? 0 : 200);
+                            byte[] request = Encoding.ASCII.GetBytes(parts[i]);
+                            stream.Write(request, 0, request.Length);
+                        }
                         stream.CopyTo(received);
                         return received.ToArray();
                     }
