@@ -21,6 +21,8 @@ namespace RainbowTcpTunnelSrv.Tests
             var controller = new TcpListener(IPAddress.Loopback, 0);
             controller.Start();
             int controllerPort = ((IPEndPoint)controller.LocalEndpoint).Port;
+            // Without X-Climatix-RequestId, so it goes with the default id.
+            string defaultIdRequest = "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n";
             byte[] reply = Enumerable.Range(0, 3000).Select(i => (byte)('a' + i % 26)).ToArray();
             Task served = Serve(controller, reply, 0);
 
@@ -50,7 +52,7 @@ namespace RainbowTcpTunnelSrv.Tests
                 served = Serve(controller, reply, 500);
                 using (var client = new TcpClient("127.0.0.1", firstPort))
                 {
-                    byte[] request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n");
+                    byte[] request = Encoding.ASCII.GetBytes(defaultIdRequest);
                     client.GetStream().Write(request, 0, request.Length);
                     Thread.Sleep(200);
                     client.LingerState = new LingerOption(true, 0);
@@ -60,11 +62,11 @@ namespace RainbowTcpTunnelSrv.Tests
                 // A reply that comes after the 2 s timeout is not returned to the next request with
                 // the same (default) id.
                 served = Serve(controller, Encoding.ASCII.GetBytes("late"), 3000);
-                Assert.Empty(Request(firstPort, "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n"));
+                Assert.Empty(Request(firstPort, defaultIdRequest));
                 Assert.True(served.Wait(5000));
                 Thread.Sleep(300);
                 served = Serve(controller, Encoding.ASCII.GetBytes("fresh"), 0);
-                Assert.Equal("fresh", Encoding.ASCII.GetString(Request(firstPort, "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n")));
+                Assert.Equal("fresh", Encoding.ASCII.GetString(Request(firstPort, defaultIdRequest)));
             }
             finally
             {
@@ -83,7 +85,7 @@ namespace RainbowTcpTunnelSrv.Tests
             try
             {
                 Assert.Equal("Connection with controller has been lost. Please try again later.",
-                    Encoding.ASCII.GetString(Request(secondPort, "GET / HTTP/1.1\r\nX-Climatix-Port: " + controllerPort + ";\r\n\r\n")));
+                    Encoding.ASCII.GetString(Request(secondPort, defaultIdRequest)));
                 WaitFor(statuses, TcpSocketChangeStatus.Stopped);
             }
             finally
@@ -139,7 +141,10 @@ namespace RainbowTcpTunnelSrv.Tests
                     {
                         for (int i = 0; i < parts.Length; i++)
                         {
-                            Thread.Sleep(i == 0 ? 0 : 200);
+                            if (i > 0)
+                            {
+                                Thread.Sleep(200);
+                            }
                             byte[] request = Encoding.ASCII.GetBytes(parts[i]);
                             stream.Write(request, 0, request.Length);
                         }
