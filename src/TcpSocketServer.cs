@@ -378,7 +378,7 @@ namespace RainbowTcpTunnelSrv
             }
             return headerEnd + 4 + Math.Min(contentLength, MaxRequestLength);
         }
-        private void TcpSocketServer_ReceiveReponse(int i1, int i2, ref object o1)
+        private void TcpSocketServer_ReceiveReponse(int subsystem, int request, ref object data)
         {
 
         }
@@ -387,17 +387,17 @@ namespace RainbowTcpTunnelSrv
         /// it is Unknown, so after a disconnect a later Connected report does not restore Running.
         /// Unknown codes count as Running.
         /// </summary>
-        private void TcpSocketServer_Status(int i)
+        private void TcpSocketServer_Status(int status)
         {
             TcpSocketChangeStatusEventArgs args = new TcpSocketChangeStatusEventArgs();
             // Connect Status
-            if (i == 0)
+            if (status == 0)
             {
                 args.TcpSocketStatus = RainbowTcpTunnelSrv.TcpSocketChangeStatus.Stopped;
                 _logger.Warn(String.Format("Connection cannot be established after {0} tries. Please try again later by reconnecting.", _connectionTries));
             }
             // Connect Status Established
-            else if (i == 2)
+            else if (status == 2)
             {
                 if (_currentStatus != RainbowTcpTunnelSrv.TcpSocketChangeStatus.Unknown)
                 {
@@ -405,7 +405,7 @@ namespace RainbowTcpTunnelSrv
                 }
             }
             // Disconnect Status
-            else if (i == 3)
+            else if (status == 3)
             {
                 args.TcpSocketStatus = RainbowTcpTunnelSrv.TcpSocketChangeStatus.Unknown;
                 _logger.Warn("Application has been most probably stopped. If yes, please re-start it and try again.");
