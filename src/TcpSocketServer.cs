@@ -54,7 +54,7 @@ namespace RainbowTcpTunnelSrv
         private Socket _socketHandler;
 
         // The request length sent to the controller is a 16-bit value that includes the 14-byte info header.
-        private const int MaxRequestLength = ushort.MaxValue - 14;
+        private const int MaxRequestLength = ushort.MaxValue - SubSystemHeader.HeaderLengthBytes;
 
         /// <summary>
         /// Blocks the calling thread. It serves one client at a time and keeps accepting only while
@@ -324,19 +324,19 @@ namespace RainbowTcpTunnelSrv
 
                 #region info bytes start calculation
                 // Seven 16-bit words, making 14 header bytes. The first is the total length, e.g.
-                // a 100-byte request gives 114. The 17 matches the subsystem checked in
+                // a 100-byte request gives 114. The subsystem matches the one checked in
                 // ReceiveRaw.
                 List<ushort> infoData = new List<ushort>() { 
-                   (ushort)(14 + utfBytes.Length) //request length
-                   ,17
+                   (ushort)(SubSystemHeader.HeaderLengthBytes + utfBytes.Length) //request length
+                   ,SubSystemHeader.SubSystems.TcpTunnel
                    ,24
-                   ,3
-                   ,0
+                   ,SubSystemHeader.Requests.TcpTunnel.EstablishConnectionAndSendData
+                   ,SubSystemHeader.Targets.All
                    , port //port
                    ,requestId
                 };
 
-                byte[] SourceInfoDataBytes = new byte[14];
+                byte[] SourceInfoDataBytes = new byte[SubSystemHeader.HeaderLengthBytes];
                 for (int i = 0; i < infoData.Count(); i++)
                 {
                     // Each word is written low byte first, e.g. 114 gives 0x72 0x00.
@@ -427,13 +427,13 @@ namespace RainbowTcpTunnelSrv
         /// </summary>
         private void TcpSocketServer_ReceiveRaw(ref object infoObj, ref object dataObj)
         {
-            if(((byte[])dataObj).Length < 14){
+            if(((byte[])dataObj).Length < SubSystemHeader.HeaderLengthBytes){
                 return;
             }
             // The subsystem and request id are read low byte first, matching the header built in
             // Send.
             var subsystem = (ushort)(((byte[])dataObj)[3] << 8 | ((byte[])dataObj)[2]);
-            if (subsystem != 17)
+            if (subsystem != SubSystemHeader.SubSystems.TcpTunnel)
             {
                 return;
             }
@@ -448,8 +448,8 @@ namespace RainbowTcpTunnelSrv
                     response = new TcpSocketResponse() { RequestId = requestId, Completed = completed, Data = new List<byte[]>() };
                     _responses.Add(response);
                 }
-                byte[] data = new byte[((byte[])dataObj).Length - 14];
-                Array.Copy((byte[])dataObj, 14, data, 0, ((byte[])dataObj).Length - 14);
+                byte[] data = new byte[((byte[])dataObj).Length - SubSystemHeader.HeaderLengthBytes];
+                Array.Copy((byte[])dataObj, SubSystemHeader.HeaderLengthBytes, data, 0, ((byte[])dataObj).Length - SubSystemHeader.HeaderLengthBytes);
                 response.Data.Add(data);
                 response.Completed = completed;
             }
