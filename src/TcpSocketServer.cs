@@ -310,16 +310,9 @@ namespace RainbowTcpTunnelSrv
             byte[] response = new byte[0];
             try
             {
-                int chunk = 0;
                 _logger.Info("Getting MaxSendData...");
                 int maxsenddata = ((IRainbowComTransport2)_oCom).GetMaxSendData();
                 _logger.InfoFormat("MaxSendData={0}", maxsenddata);
-                // chunk is always 0, so buffer holds at most the first maxsenddata bytes and is
-                // not used by the send below.
-                var total = ((utfBytes.Length - (maxsenddata * chunk)) < maxsenddata) ? (utfBytes.Length - (maxsenddata * chunk)) : maxsenddata;
-                byte[] buffer = new byte[total];
-                System.Buffer.BlockCopy(utfBytes, maxsenddata * chunk, buffer, 0, total);
-
                 byte[] sourceBytes = new byte[maxsenddata];
 
                 #region info bytes start calculation
