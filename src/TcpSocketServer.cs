@@ -432,7 +432,7 @@ namespace RainbowTcpTunnelSrv
             }
             var requestId = (ushort)(((byte[])dataObj)[13] << 8 | ((byte[])dataObj)[12]);
             // This word is read high byte first, unlike the others. Zero marks the last fragment.
-            bool completed = ((ushort)(((byte[])dataObj)[10] << 8 | ((byte[])dataObj)[11])) == 0;
+            bool completed = (((byte[])dataObj)[10] << 8 | ((byte[])dataObj)[11]) == 0;
             lock (_responses)
             {
                 var response = _responses.SingleOrDefault(r => r.RequestId == requestId);
