@@ -154,7 +154,7 @@ namespace RainbowTcpTunnelSrv.Tests
                 }
                 catch (SocketException) when (tries < 100)
                 {
-                    System.Threading.Thread.Sleep(50);
+                    Thread.Sleep(50);
                 }
             }
         }
